@@ -8,10 +8,11 @@ using System.Security;
 
 internal unsafe partial class Module1
 {
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static void delete(void* p0);
+    public static void delete(void* p0)
+    {
+        NativeMemory.Free(p0);
+    }
 
     internal static unsafe MethodInfo GetMethodInfoFromHandle(MethodHandle* handle)
     {

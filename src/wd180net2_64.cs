@@ -13,7 +13,6 @@ using System.Runtime.Versioning;
 using System.Security;
 using System.Security.Permissions;
 using System.Threading;
-using Microsoft.VisualC;
 
 internal partial class Module1
 {
