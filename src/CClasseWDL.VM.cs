@@ -67,8 +67,11 @@ namespace WL
         // The C++/CLI finalizer: frees the WL instance in the VM.
         private unsafe void Finalize()
         {
-            Module1.LibereInstance(Module1.gpclAccesVM, this.m_pClassInstance);
-            this.m_pClassInstance = 0;
+            if (this.m_pClassInstance != 0)
+            {
+                Module1.LibereInstance(Module1.gpclAccesVM, this.m_pClassInstance);
+                this.m_pClassInstance = 0;
+            }
         }
     }
 }
