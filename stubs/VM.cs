@@ -83,12 +83,13 @@ internal unsafe partial class Module1
         if (piVM->m_bDemarree == 0)
         {
             nErreurVM(piVM, "The VM is not started.");
+            return null;
         }
-        else if (clObjet == null)
+        if (clObjet == null)
         {
             nErreurVM(piVM, "Unknown WL object: " + sObjet + ".");
         }
-        return piVM->m_bDemarree == 0 ? null : clObjet;
+        return clObjet;
     }
 
     internal static char* cvz(IVMExterne* piVM)
