@@ -20,7 +20,7 @@ namespace WL
 
         public static unsafe void xThrowVMError()
         {
-            Module1.ThrowNativeError(Module1.cvz(Module1.gpclAccesVM));
+            Module1.ThrowNativeError(Module1.GetVMErrorText(Module1.gpclAccesVM));
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -45,17 +45,17 @@ namespace WL
 
         public static unsafe void TermVM()
         {
-            Module1.cva(Module1.gpclAccesVM);
+            Module1.EndVM(Module1.gpclAccesVM);
         }
 
         public static unsafe void PrepareAppel()
         {
-            Module1.cvg(Module1.gpclAccesVM);
+            Module1.ClearCall(Module1.gpclAccesVM);
         }
 
         public static unsafe void TermineAppel()
         {
-            Module1.cvg(Module1.gpclAccesVM);
+            Module1.ClearCall(Module1.gpclAccesVM);
         }
 
         public void AlloueInstance(string psClasse)
@@ -70,7 +70,7 @@ namespace WL
 
         public static unsafe void AppelMethodeStatique(int nContext, ulong qwIdObjet, uint dwIdCode, int nOptions)
         {
-            if (Module1.cvk(Module1.gpclAccesVM, (ulong)nContext, qwIdObjet, dwIdCode, nOptions) == 0)
+            if (Module1.RunObjectCode(Module1.gpclAccesVM, (ulong)nContext, qwIdObjet, dwIdCode, nOptions) == 0)
             {
                 xThrowVMError();
             }

@@ -51,7 +51,7 @@ namespace WL
 
         protected unsafe object ExecuteDelegate(Type pType)
         {
-            if (Module1.cvv(Module1.gpclAccesVM, (ulong)this.m_nObjectID.ToInt64(), (ulong)this.m_nMethodID.ToInt64()) == 0)
+            if (Module1.RunDelegate(Module1.gpclAccesVM, (ulong)this.m_nObjectID.ToInt64(), (ulong)this.m_nMethodID.ToInt64()) == 0)
             {
                 CClasseWDL.xThrowVMError();
             }

@@ -55,7 +55,7 @@ internal unsafe partial class Module1
     {
         if (gpclAccesVM != null)
         {
-            cva(gpclAccesVM);
+            EndVM(gpclAccesVM);
             gpclAccesVM = null;
         }
     }

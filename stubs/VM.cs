@@ -92,17 +92,17 @@ internal unsafe partial class Module1
         return clObjet;
     }
 
-    internal static char* cvz(IVMExterne* piVM)
+    internal static char* GetVMErrorText(IVMExterne* piVM)
     {
         return piVM->m_clErreur.m_psz;
     }
 
-    internal static void cva(IVMExterne* piVM)
+    internal static void EndVM(IVMExterne* piVM)
     {
         piVM->m_bDemarree = 0;
     }
 
-    internal static void cvg(IVMExterne* piVM)
+    internal static void ClearCall(IVMExterne* piVM)
     {
         piVM->m_clPile.m_nNb = 0;
     }
@@ -124,7 +124,7 @@ internal unsafe partial class Module1
 
     // Runs the code element of a class, collection or instance with the parameters on the stack, which
     // then holds the returned value.
-    internal static int cvk(IVMExterne* piVM, ulong nContext, ulong qwIdObjet, uint dwIdCode, int nOptions)
+    internal static int RunObjectCode(IVMExterne* piVM, ulong nContext, ulong qwIdObjet, uint dwIdCode, int nOptions)
     {
         CObjetWL clObjet = clObjetWL(piVM, qwIdObjet - 1 < (ulong)gtabObjetWL.Count ? gtabObjetWL[(int)qwIdObjet - 1] : null, qwIdObjet.ToString());
         if (clObjet == null)
@@ -142,15 +142,15 @@ internal unsafe partial class Module1
             ReadVariant(ref tabParam[i], pclPile->m_tabType[i], StackSlot(pclPile, i), null);
         }
         object pResult = pfCode(clObjet, tabParam);
-        cvg(piVM);
+        ClearCall(piVM);
         PushStackValue(pclPile, pResult);
         return 1;
     }
 
     // Runs the procedure that a delegate is attached to.
-    internal static int cvv(IVMExterne* piVM, ulong nObjectID, ulong nMethodID)
+    internal static int RunDelegate(IVMExterne* piVM, ulong nObjectID, ulong nMethodID)
     {
-        return cvk(piVM, 0uL, nObjectID, (uint)nMethodID, 0);
+        return RunObjectCode(piVM, 0uL, nObjectID, (uint)nMethodID, 0);
     }
 
     internal static long nAlloueInstance(IVMExterne* piVM, string sClasse)
@@ -185,7 +185,7 @@ internal unsafe partial class Module1
         }
         if (bEcrit == 0)
         {
-            cvg(piVM);
+            ClearCall(piVM);
             PushStackValue(&piVM->m_clPile, clObjet.m_tabMembre[sMembre]);
             return 1;
         }
