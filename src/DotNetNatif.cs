@@ -96,7 +96,7 @@ internal unsafe partial class Module1
         return _object;
     }
 
-    internal static MethodInfo[] bsh(CDotNetType* _object)
+    internal static MethodInfo[] GetDotNetMethods(CDotNetType* _object)
     {
         return GetMethodArrayFromHandle(&_object->m_hMethodes);
     }
@@ -122,7 +122,7 @@ internal unsafe partial class Module1
         return pclInstance;
     }
 
-    internal static CDotNetMethod* bos(CDotNetMethod* _object, MethodInfo pclMethod)
+    internal static CDotNetMethod* ConstructDotNetMethod(CDotNetMethod* _object, MethodInfo pclMethod)
     {
         SetMethodHandle(AllocMethodHandle(&_object->m_hMethode), pclMethod);
         return _object;
@@ -154,17 +154,17 @@ internal unsafe partial class Module1
         FreeAssemblyHandle(&_object->m_hAssemblage);
     }
 
-    internal static void bqh(CDotNetModule* _object)
+    internal static void DestructDotNetModule(CDotNetModule* _object)
     {
         FreeModuleHandle(&_object->m_hModule);
     }
 
-    internal static void bqw(CDotNetParameter* _object)
+    internal static void DestructDotNetParameter(CDotNetParameter* _object)
     {
         FreeParameterHandle(&_object->m_hParametre);
     }
 
-    internal static void bri(CDotNetProperty* _object)
+    internal static void DestructDotNetProperty(CDotNetProperty* _object)
     {
         FreePropertyHandle(&_object->m_hPropriete);
     }
@@ -177,7 +177,7 @@ internal unsafe partial class Module1
     }
 
     // The .NET types of the n WL values on top of the stack; a .NET instance gives its object's type.
-    internal static Type[] btp(CDotNetType* dotNetType, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
+    internal static Type[] GetStackTypes(CDotNetType* dotNetType, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
     {
         var tabType = new Type[nNbParamPile];
         for (int i = 0; i < nNbParamPile; i++)
@@ -190,10 +190,10 @@ internal unsafe partial class Module1
     }
 
     // The method of that name whose parameters take those types.
-    internal static MethodInfo bsy(CDotNetType* dotNetType, char* pszNomMethode, Type[] tabType, int nNbParamPile, STOperationDotNet* pstOperation)
+    internal static MethodInfo FindDotNetMethod(CDotNetType* dotNetType, char* pszNomMethode, Type[] tabType, int nNbParamPile, STOperationDotNet* pstOperation)
     {
         string sNom = ReadNativeString(pszNomMethode);
-        MethodBase[] tabMethode = Array.FindAll(bsh(dotNetType), m => m.Name == sNom);
+        MethodBase[] tabMethode = Array.FindAll(GetDotNetMethods(dotNetType), m => m.Name == sNom);
         var pclMethode = tabMethode.Length == 0 ? null : (MethodInfo)Type.DefaultBinder.SelectMethod(BindingFlags.Default, tabMethode, tabType, null);
         if (pclMethode == null)
         {
@@ -203,10 +203,10 @@ internal unsafe partial class Module1
     }
 
     // The constructor that takes the stack's values.
-    internal static ConstructorInfo bte(CDotNetType* dotNetType, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
+    internal static ConstructorInfo FindDotNetConstructor(CDotNetType* dotNetType, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
     {
         Type pclType = GetTypeFromHandle(&dotNetType->m_hType);
-        ConstructorInfo pclConstructeur = pclType.GetConstructor(btp(dotNetType, pclPile, nNbParamPile, pstOperation));
+        ConstructorInfo pclConstructeur = pclType.GetConstructor(GetStackTypes(dotNetType, pclPile, nNbParamPile, pstOperation));
         if (pclConstructeur == null)
         {
             SetOperationError(pstOperation, "No constructor of " + pclType + " takes these parameters.");
@@ -215,7 +215,7 @@ internal unsafe partial class Module1
     }
 
     // The n WL values on top of the stack converted to the parameters; null when one does not convert.
-    internal static object[] btn(CSLevel* pclPile, int nNbParamPile, ParameterInfo[] tabParametre, STOperationDotNet* pstOperation)
+    internal static object[] ConvertStackValues(CSLevel* pclPile, int nNbParamPile, ParameterInfo[] tabParametre, STOperationDotNet* pstOperation)
     {
         var tabValeur = new object[nNbParamPile];
         for (int i = 0; i < nNbParamPile; i++)
@@ -250,7 +250,7 @@ internal unsafe partial class Module1
     }
 
     // Pushes a field's or property's value on the stack (an array element when nDimension > 0); 0 when unknown.
-    internal static int bth(CDotNetType* dotNetType, CDotNetInstance* pclInstance, char* pszNom, CSLevel* pclPile, int nDimension, int* pnTabDimension, STOperationDotNet* pstOperation)
+    internal static int ReadDotNetMember(CDotNetType* dotNetType, CDotNetInstance* pclInstance, char* pszNom, CSLevel* pclPile, int nDimension, int* pnTabDimension, STOperationDotNet* pstOperation)
     {
         MemberInfo pclMembre = FindDotNetMember(dotNetType, pclInstance, pszNom, pstOperation);
         if (pclMembre == null)
@@ -267,7 +267,7 @@ internal unsafe partial class Module1
     }
 
     // Writes a field or property (an array element when nDimension > 0) from the stack; 0 when unknown.
-    internal static int btk(CDotNetType* dotNetType, CDotNetInstance* pclInstance, char* pszNom, CSLevel* pclPile, int nDimension, int* pnTabDimension, STOperationDotNet* pstOperation)
+    internal static int WriteDotNetMember(CDotNetType* dotNetType, CDotNetInstance* pclInstance, char* pszNom, CSLevel* pclPile, int nDimension, int* pnTabDimension, STOperationDotNet* pstOperation)
     {
         MemberInfo pclMembre = FindDotNetMember(dotNetType, pclInstance, pszNom, pstOperation);
         if (pclMembre == null)

@@ -71,7 +71,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void* ReleaseModuleWithFlags(CDotNetModule* module, uint flags)
     {
-        bqh(module);
+        DestructDotNetModule(module);
         if ((flags & 1u) != 0u)
         {
             delete(module);
@@ -122,7 +122,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void* ReleaseParameterWithFlags(CDotNetParameter* parameter, uint flags)
     {
-        bqw(parameter);
+        DestructDotNetParameter(parameter);
         if ((flags & 1u) != 0u)
         {
             delete(parameter);
@@ -173,7 +173,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void* ReleasePropertyWithFlags(CDotNetProperty* property, uint flags)
     {
-        bri(property);
+        DestructDotNetProperty(property);
         if ((flags & 1u) != 0u)
         {
             delete(property);
@@ -216,12 +216,12 @@ internal unsafe partial class Module1
 
     internal static unsafe int GetMethodCount(CDotNetType* dotNetType)
     {
-        return bsh(dotNetType).Length;
+        return GetDotNetMethods(dotNetType).Length;
     }
 
     internal static unsafe IDotNetMethod* CreateDotNetMethod(CDotNetType* dotNetType, int nIndex)
     {
-        var pclInfo = bsh(dotNetType);
+        var pclInfo = GetDotNetMethods(dotNetType);
         var pclCDotNetMethod = (CDotNetMethod*)@new(56ul);
         var bConstructed = false;
         try
@@ -229,7 +229,7 @@ internal unsafe partial class Module1
             var pclResult = (CDotNetMethod*)null;
             if (pclCDotNetMethod != null)
             {
-                pclResult = bos(pclCDotNetMethod, pclInfo[nIndex]);
+                pclResult = ConstructDotNetMethod(pclCDotNetMethod, pclInfo[nIndex]);
             }
             bConstructed = true;
             return (IDotNetMethod*)pclResult;
@@ -245,13 +245,13 @@ internal unsafe partial class Module1
 
     internal static unsafe MethodInfo ResolveMethodFromStack(CDotNetType* dotNetType, char* pszNomMethode, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
     {
-        var array = btp(dotNetType, pclPile, nNbParamPile, pstOperation);
-        return bsy(dotNetType, pszNomMethode, array, nNbParamPile, pstOperation);
+        var array = GetStackTypes(dotNetType, pclPile, nNbParamPile, pstOperation);
+        return FindDotNetMethod(dotNetType, pszNomMethode, array, nNbParamPile, pstOperation);
     }
 
     internal static unsafe object InvokeConstructor(CDotNetType* dotNetType, ConstructorInfo pclConstructorInfo, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
     {
-        var array = btn(pclPile, nNbParamPile, pclConstructorInfo.GetParameters(), pstOperation);
+        var array = ConvertStackValues(pclPile, nNbParamPile, pclConstructorInfo.GetParameters(), pstOperation);
         if (nNbParamPile > 0 && array == null)
         {
             return null;
@@ -261,7 +261,7 @@ internal unsafe partial class Module1
 
     internal static unsafe object InvokeDefaultConstructor(CDotNetType* dotNetType, CSLevel* pclPile, int nNbParamPile, STOperationDotNet* pstOperation)
     {
-        var constructorInfo = bte(dotNetType, pclPile, nNbParamPile, pstOperation);
+        var constructorInfo = FindDotNetConstructor(dotNetType, pclPile, nNbParamPile, pstOperation);
         if (constructorInfo == null)
         {
             return null;
@@ -271,12 +271,12 @@ internal unsafe partial class Module1
 
     internal static unsafe int GetTypeMember(CDotNetType* dotNetType, char* pszNom, CSLevel* pclPile, int nDimension, int* pnTabDimension, STOperationDotNet* pstOperation)
     {
-        return bth(dotNetType, null, pszNom, pclPile, nDimension, pnTabDimension, pstOperation);
+        return ReadDotNetMember(dotNetType, null, pszNom, pclPile, nDimension, pnTabDimension, pstOperation);
     }
 
     internal static unsafe int SetTypeMember(CDotNetType* dotNetType, char* pszNom, CSLevel* pclPile, int nDimension, int* pnTabDimension, STOperationDotNet* pstOperation)
     {
-        return btk(dotNetType, null, pszNom, pclPile, nDimension, pnTabDimension, pstOperation);
+        return WriteDotNetMember(dotNetType, null, pszNom, pclPile, nDimension, pnTabDimension, pstOperation);
     }
 
     [DebuggerStepThrough]
