@@ -296,7 +296,7 @@ internal unsafe partial class Module1
         return handle;
     }
 
-    internal static unsafe Type GetTypeFromHandle2(TypeHandle* handle)
+    internal static unsafe Type ReadTypeFromHandle(TypeHandle* handle)
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
@@ -335,7 +335,7 @@ internal unsafe partial class Module1
         return (MethodInfo[])gcHandle.Target;
     }
 
-    internal static unsafe ConstructorInfo GetConstructorFromHandle2(ConstructorHandle* handle)
+    internal static unsafe ConstructorInfo ReadConstructorFromHandle(ConstructorHandle* handle)
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
