@@ -43,7 +43,7 @@ internal unsafe partial class Module1
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
-        gcHandle.Target = (object)value;
+        gcHandle.Target = value;
         return handle;
     }
 
@@ -101,7 +101,7 @@ internal unsafe partial class Module1
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
-        gcHandle.Target = (object)value;
+        gcHandle.Target = value;
         return handle;
     }
 
@@ -152,7 +152,7 @@ internal unsafe partial class Module1
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
-        gcHandle.Target = (object)value;
+        gcHandle.Target = value;
         return handle;
     }
 
@@ -203,7 +203,7 @@ internal unsafe partial class Module1
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
-        gcHandle.Target = (object)value;
+        gcHandle.Target = value;
         return handle;
     }
 
@@ -292,7 +292,7 @@ internal unsafe partial class Module1
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
-        gcHandle.Target = (object)value;
+        gcHandle.Target = value;
         return handle;
     }
 
@@ -324,7 +324,7 @@ internal unsafe partial class Module1
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
-        gcHandle.Target = (object)value;
+        gcHandle.Target = value;
         return handle;
     }
 

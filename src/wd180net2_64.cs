@@ -19,42 +19,15 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsNativeProcessDetaching()
 	{
-		int num;
 		if (__native_dllmain_reason == uint.MaxValue)
 		{
-			num = 0;
+			return true;
 		}
-		else
-		{
-			num = 1;
-		}
-		if (((num != 0) ? 1u : 0u) == 0u)
+		if (__native_vcclrit_reason != uint.MaxValue)
 		{
 			return true;
 		}
-		int num2;
-		if (__native_vcclrit_reason == uint.MaxValue)
-		{
-			num2 = 0;
-		}
-		else
-		{
-			num2 = 1;
-		}
-		if (((num2 != 0) ? 1u : 0u) != 0u)
-		{
-			return true;
-		}
-		int num3;
-		if (__native_dllmain_reason != 1 && __native_dllmain_reason != 0)
-		{
-			num3 = 1;
-		}
-		else
-		{
-			num3 = 0;
-		}
-		return num3 != 0;
+		return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
 	}
 
 	internal unsafe static int KeepNativeCookieAlive(void* cookie)
@@ -66,16 +39,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsNativeStartupPending()
 	{
-		int num;
-		if ((HasPerProcessData() && !PerProcessInitialized) || (HasNativeCode() && !NativeInitializedFromStaticCtor && (int)__native_startup_state == 0))
-		{
-			num = 1;
-		}
-		else
-		{
-			num = 0;
-		}
-		return (byte)num != 0;
+		return (HasPerProcessData() && !PerProcessInitialized) || (HasNativeCode() && !NativeInitializedFromStaticCtor && __native_startup_state == 0);
 	}
 
 	internal static void ClearAppExitRequested()
@@ -241,14 +205,12 @@ internal partial class Module1
 
 	internal unsafe static void CopyAssemblyPath(Assembly pCallingAssembly, CTString* clstrPath)
 	{
-		string clIn = pCallingAssembly.Location;
-		CopyStringToNative(clstrPath, clIn);
+		CopyStringToNative(clstrPath, pCallingAssembly.Location);
 	}
 
 	internal unsafe static void CopyExceptionText(CTString* cszMessage, Exception pEx)
 	{
-		string clIn = pEx.ToString();
-		CopyStringToNative(cszMessage, clIn);
+		CopyStringToNative(cszMessage, pEx.ToString());
 	}
 
 	internal unsafe static void CopyExceptionMessage(CTString* cszMessage, Exception pEx)
@@ -276,32 +238,28 @@ internal partial class Module1
 
 	internal unsafe static object ReadDateTime(CDateTime* pclWLDateTime)
 	{
-		DateTime result = new DateTime(GetYear((CDateTimeBase*)pclWLDateTime), GetMonth((CDateTimeBase*)pclWLDateTime), GetDay((CDateTimeBase*)pclWLDateTime), GetHour((CDateTimeBase*)pclWLDateTime), GetMinute((CDateTimeBase*)pclWLDateTime), GetSecond((CDateTimeBase*)pclWLDateTime), GetMillisecond((CDateTimeBase*)pclWLDateTime));
-		return result;
+		return new DateTime(GetYear((CDateTimeBase*)pclWLDateTime), GetMonth((CDateTimeBase*)pclWLDateTime), GetDay((CDateTimeBase*)pclWLDateTime), GetHour((CDateTimeBase*)pclWLDateTime), GetMinute((CDateTimeBase*)pclWLDateTime), GetSecond((CDateTimeBase*)pclWLDateTime), GetMillisecond((CDateTimeBase*)pclWLDateTime));
 	}
 
 	internal unsafe static void CopyStringToNative(CTString* clOut, string clIn)
 	{
 		char* ptr = (char*)Marshal.StringToHGlobalUni(clIn).ToPointer();
 		AssignNativeString(clOut, ptr);
-		IntPtr hglobal = new IntPtr(ptr);
-		Marshal.FreeHGlobal(hglobal);
+		Marshal.FreeHGlobal(new IntPtr(ptr));
 	}
 
 	internal unsafe static void CopyStringToNative(NativeHandle8A* pclOut, string clIn)
 	{
 		sbyte* ptr = (sbyte*)Marshal.StringToHGlobalAnsi(clIn).ToPointer();
 		AssignAnsiBuffer(pclOut, ptr);
-		IntPtr hglobal = new IntPtr(ptr);
-		Marshal.FreeHGlobal(hglobal);
+		Marshal.FreeHGlobal(new IntPtr(ptr));
 	}
 
 	internal unsafe static void CopyStringToNative(NativeHandle8B* pclOut, string clIn)
 	{
 		char* ptr = (char*)Marshal.StringToHGlobalUni(clIn).ToPointer();
 		AssignWideBuffer(pclOut, ptr);
-		IntPtr hglobal = new IntPtr(ptr);
-		Marshal.FreeHGlobal(hglobal);
+		Marshal.FreeHGlobal(new IntPtr(ptr));
 	}
 
 	internal unsafe static string ReadNativeString(sbyte* pszIn)
@@ -312,7 +270,7 @@ internal partial class Module1
 
 	internal unsafe static string ReadNativeString(char* pszIn)
 	{
-		IntPtr ptr = new IntPtr((void*)pszIn);
+		IntPtr ptr = new IntPtr(pszIn);
 		return Marshal.PtrToStringUni(ptr);
 	}
 
@@ -506,16 +464,7 @@ internal partial class Module1
 
 	internal unsafe static int HasDotNetType(CDotNetAssembly* _object, char* pszTypeName)
 	{
-		int num;
-		if (FindDotNetType(_object, pszTypeName) == null)
-		{
-			num = 0;
-		}
-		else
-		{
-			num = 1;
-		}
-		return num;
+		return FindDotNetType(_object, pszTypeName) == null ? 0 : 1;
 	}
 
 	[DebuggerStepThrough]
@@ -808,8 +757,7 @@ internal partial class Module1
 
 	internal unsafe static int AddSearchDirectory(CDotNetFinder* _object, char* pszDir)
 	{
-		string directory = ReadNativeString(pszDir);
-		AddDirectory(_object, directory, false, true);
+		AddDirectory(_object, ReadNativeString(pszDir), false, true);
 		return 1;
 	}
 
