@@ -17,7 +17,7 @@ public class CCible
     public static string Quoi(string s) => "string";
 }
 
-// The VM calls .NET (jobs 8 to 13): the tests play the VM, with values put on a CSLevel through ConvertToVariant.
+// The VM calls .NET: the tests play the VM, with values put on a CSLevel through ConvertToVariant.
 public unsafe class DotNetTests
 {
     // The VM's objects, in native memory as the VM holds them.
@@ -66,7 +66,7 @@ public unsafe class DotNetTests
     }
 
     [Fact]
-    public void Job8_LoadsByFilePathAndName_FindsANameInASearchDirectory_AMissingFileSaysWhy()
+    public void LoadsByFilePathAndName_FindsANameInASearchDirectory_AMissingFileSaysWhy()
     {
         string sRepertoire = Directory.CreateTempSubdirectory().FullName;
         var clBuilder = new PersistedAssemblyBuilder(new AssemblyName("Cherche"), typeof(object).Assembly);
@@ -87,7 +87,7 @@ public unsafe class DotNetTests
     }
 
     [Fact]
-    public void Job9_TypesAndMethods_ResolveTakesTheOverloadThatFitsTheStack()
+    public void TypesAndMethods_ResolveTakesTheOverloadThatFitsTheStack()
     {
         Assert.True(CreeType(typeof(CCible), "CInexistant") == null);
         CDotNetType* pclType = CreeType(typeof(CCible));
@@ -103,7 +103,7 @@ public unsafe class DotNetTests
     }
 
     [Fact]
-    public void Job10_ConstructorsTakeTheStackValues_NoFittingConstructorGivesNull()
+    public void ConstructorsTakeTheStackValues_NoFittingConstructorGivesNull()
     {
         Assert.Equal("abc", Module1.InvokeDefaultConstructor(CreeType(typeof(StringBuilder)), Pile("abc"), 1, pstOperation).ToString());
         Assert.Equal(TimeSpan.FromMinutes(1), Module1.InvokeDefaultConstructor(CreeType(typeof(TimeSpan)), Pile(600000000), 1, pstOperation));
@@ -119,7 +119,7 @@ public unsafe class DotNetTests
     }
 
     [Fact]
-    public void Job11_StaticMembersAreReadAndWrittenThroughTheStack_AnUnknownMemberFillsTheOperation()
+    public void StaticMembersAreReadAndWrittenThroughTheStack_AnUnknownMemberFillsTheOperation()
     {
         CDotNetType* pclType = CreeType(typeof(CCible));
         int nIndice = 2;
@@ -135,7 +135,7 @@ public unsafe class DotNetTests
     }
 
     [Fact]
-    public void Job12_InstanceOperatorsEnumsAndExceptions_AMissingOperatorFillsTheOperation()
+    public void InstanceOperatorsEnumsAndExceptions_AMissingOperatorFillsTheOperation()
     {
         IDotNetInstance* piHeure = Instance(TimeSpan.FromHours(1));
         IDotNetInstance* piDeux = Instance(TimeSpan.FromHours(2));
@@ -155,7 +155,7 @@ public unsafe class DotNetTests
     }
 
     [Fact]
-    public void Job13_ValuesRoundTripThroughConvertToVariantAndTheReader()
+    public void ValuesRoundTripThroughConvertToVariantAndTheReader()
     {
         long* pVal = stackalloc long[4];
         foreach (object pValeur in new object[] { 7, 8L, 2.5, true, 'c', "chaîne", 1.25m, new DateTime(2026, 12, 11, 3, 4, 5, 6), TimeSpan.FromMinutes(90), new object() })

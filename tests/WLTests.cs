@@ -5,7 +5,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// .NET calls WLangage (jobs 1 to 7): the tests declare a small WL program to the VM stand-in, as its host does.
+// .NET calls WLangage: the tests declare a small WL program to the VM stand-in, as its host does.
 public unsafe class WLTests
 {
     static readonly string gsWDL = Path.GetTempFileName();
@@ -49,7 +49,7 @@ public unsafe class WLTests
     }
 
     [Fact]
-    public void Job1_InitVMRunsTheProject_TermVMEndsIt_AMissingWDLGivesTheVMText()
+    public void InitVMRunsTheProject_TermVMEndsIt_AMissingWDLGivesTheVMText()
     {
         string sProjet = null;
         Module1.gpfProjetWL = sWDP => sProjet = sWDP;
@@ -63,7 +63,7 @@ public unsafe class WLTests
     }
 
     [Fact]
-    public void Job2_AlloueInstanceMakesAnInstance_DisposeResourcesFreesIt_AnUnknownClassThrows()
+    public void AlloueInstanceMakesAnInstance_DisposeResourcesFreesIt_AnUnknownClassThrows()
     {
         var clInstance = new CClasseWDL();
         clInstance.AlloueInstance("CCalcul");
@@ -75,7 +75,7 @@ public unsafe class WLTests
     }
 
     [Fact]
-    public void Job3_AppelMethodeStatiqueRunsTheCodeWithTheParameters_AnUnknownCodeThrows()
+    public void AppelMethodeStatiqueRunsTheCodeWithTheParameters_AnUnknownCodeThrows()
     {
         var clObjet = new object();
         object[] tabParam = { 7, 8L, 2.5, true, 'c', "chaîne", 1.25m, new DateTime(2026, 12, 11, 3, 4, 5, 6), TimeSpan.FromMinutes(90), clObjet };
@@ -85,7 +85,7 @@ public unsafe class WLTests
     }
 
     [Fact]
-    public void Job4_SetMembreStatiqueThenGetMembreStatique_AnUnknownClassThrows()
+    public void SetMembreStatiqueThenGetMembreStatique_AnUnknownClassThrows()
     {
         CClasseWDL.PrepareAppel();
         CClasseWDL.AddParam(42);
@@ -96,7 +96,7 @@ public unsafe class WLTests
     }
 
     [Fact]
-    public void Job5_SetVariableCollectionThenGetVariableCollection_AnUnknownVariableThrows()
+    public void SetVariableCollectionThenGetVariableCollection_AnUnknownVariableThrows()
     {
         CClasseWDL.PrepareAppel();
         CClasseWDL.AddParam("valeur");
@@ -107,7 +107,7 @@ public unsafe class WLTests
     }
 
     [Fact]
-    public void Job6_RaisingTheEventRunsTheAttachedProcedureWithSenderAndArgs()
+    public void RaisingTheEventRunsTheAttachedProcedureWithSenderAndArgs()
     {
         var clSource = new CSource();
         var clDelegate = new CDelegate();
@@ -118,7 +118,7 @@ public unsafe class WLTests
     }
 
     [Fact]
-    public void Job7_FirstUseStartsTheModuleOnce_ProcessExitEndsTheVMAccess()
+    public void FirstUseStartsTheModuleOnce_ProcessExitEndsTheVMAccess()
     {
         CClasseWDL.bInitDone();
         Assert.True(Module1.gpclAccesVM == Module1.gpclVMExterne);
