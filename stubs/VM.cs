@@ -78,7 +78,7 @@ internal unsafe partial class Module1
     }
 
     // The object if the VM is started and it is declared; else null, and the VM's error says why.
-    static CObjetWL clObjetWL(IVMExterne* piVM, CObjetWL clObjet, string sObjet)
+    static CObjetWL GetObjetWL(IVMExterne* piVM, CObjetWL clObjet, string sObjet)
     {
         if (piVM->m_bDemarree == 0)
         {
@@ -126,7 +126,7 @@ internal unsafe partial class Module1
     // then holds the returned value.
     internal static int RunObjectCode(IVMExterne* piVM, ulong nContext, ulong qwIdObjet, uint dwIdCode, int nOptions)
     {
-        CObjetWL clObjet = clObjetWL(piVM, qwIdObjet - 1 < (ulong)gtabObjetWL.Count ? gtabObjetWL[(int)qwIdObjet - 1] : null, qwIdObjet.ToString());
+        CObjetWL clObjet = GetObjetWL(piVM, qwIdObjet - 1 < (ulong)gtabObjetWL.Count ? gtabObjetWL[(int)qwIdObjet - 1] : null, qwIdObjet.ToString());
         if (clObjet == null)
         {
             return 0;
@@ -155,7 +155,7 @@ internal unsafe partial class Module1
 
     internal static long nAlloueInstance(IVMExterne* piVM, string sClasse)
     {
-        CObjetWL clClasse = clObjetWL(piVM, gtabClasseWL.GetValueOrDefault(sClasse), sClasse);
+        CObjetWL clClasse = GetObjetWL(piVM, gtabClasseWL.GetValueOrDefault(sClasse), sClasse);
         if (clClasse == null)
         {
             return 0L;
@@ -174,7 +174,7 @@ internal unsafe partial class Module1
     // returned value.
     internal static int nMembreWL(IVMExterne* piVM, int bCollection, string sObjet, string sMembre, int bEcrit)
     {
-        CObjetWL clObjet = clObjetWL(piVM, (bCollection != 0 ? gtabCollectionWL : gtabClasseWL).GetValueOrDefault(sObjet), sObjet);
+        CObjetWL clObjet = GetObjetWL(piVM, (bCollection != 0 ? gtabCollectionWL : gtabClasseWL).GetValueOrDefault(sObjet), sObjet);
         if (clObjet == null)
         {
             return 0;
